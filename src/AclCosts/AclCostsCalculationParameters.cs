@@ -49,7 +49,7 @@ public class AclCostsCalculationParameters
     public Taxes Taxes { get; set; } = new Taxes();
     public TusdThreadContracted TusdThreadContracted { get; set; } = new TusdThreadContracted();
     public TUSDDiscount TUSDDiscount { get; set; } = new TUSDDiscount();
-    public ValueObjects.PrevisionPremises PrevisionPremises { get; set; } = new ValueObjects.PrevisionPremises();
+    public ValueObjects.ACL.PrevisionPremises PrevisionPremises { get; set; } = new ValueObjects.ACL.PrevisionPremises();
     public RealPremises RealPremises { get; set; } = new RealPremises();
     /// <summary>
     /// Retail premises share the RealPremises type with RealPremises above, so the two can be

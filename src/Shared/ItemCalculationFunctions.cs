@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brirelia.ServicesCalculator.Domain.Core.Exceptions;
-using Brirelia.ServicesCalculator.DomainService.Enumerator;
 using Brirelia.ServicesCalculator.DomainService.ValueObjects;
 using Brirelia.ServicesCalculator.DomainService.ValueObjects.ACL;
 using Brirelia.ServicesCalculator.DomainService.ValueObjects.ACR;

@@ -123,7 +123,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                     .WithFormula("p1*p2")
                     .AddParameter("p1", "Base de Cálculo", icmsBaseCalc)
                     .AddParameter("p2", "% ICMS", taxes.Icms)
-                    .WithResultRounded(calculatedIcms)
+                    .WithResultRounded(calculatedIcms, 2)
                     .Build()
                 );
             }
@@ -304,7 +304,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                     .WithFormula("p1*p2")
                     .AddParameter("p1", "Base de Cálculo", pisCofinsBaseCalc)
                     .AddParameter("p2", "% PisCofins", taxes.PisCofinsDistribuitor)
-                    .WithResultRounded(calculatedPisCofins)
+                    .WithResultRounded(calculatedPisCofins, 2)
                     .Build()
                 );
             }
@@ -458,7 +458,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                     .WithFormula("p1*p2")
                     .AddParameter("p1", "Base de Cálculo", icmsBaseCalc)
                     .AddParameter("p2", "% Icms", taxes.Icms)
-                    .WithResultRounded(calculatedIcms)
+                    .WithResultRounded(calculatedIcms, 2)
                     .Build());
             }
             else
@@ -590,7 +590,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                     .WithFormula("p1*p2")
                     .AddParameter("p1", "Base de Cálculo", icmsBaseCalc)
                     .AddParameter("p2", "% Icms", taxes.Icms)
-                    .WithResultRounded(calculatedIcms)
+                    .WithResultRounded(calculatedIcms, 2)
                     .Build());
             }
             else

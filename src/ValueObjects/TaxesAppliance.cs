@@ -1,6 +1,5 @@
 using Brirelia.ServicesCalculator.DomainService.Shared;
 using Brirelia.ServicesCalculator.Domain.Core.BaseClass;
-using Brirelia.ServicesCalculator.DomainService.ValueObjects.TariffProcess;
 using Brirelia.ServicesCalculator.Domain.Core.Exceptions;
 
 namespace Brirelia.ServicesCalculator.DomainService.ValueObjects

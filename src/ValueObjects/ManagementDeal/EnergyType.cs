@@ -1,0 +1,8 @@
+namespace Brirelia.ServicesCalculator.DomainService.ValueObjects.ManagementDeal
+{
+    public enum EnergyType
+    {
+        contractedVolume = 1,
+        apportionmentVolume = 2
+    }
+}
