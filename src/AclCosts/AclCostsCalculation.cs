@@ -419,8 +419,8 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 ConsiderReductionPercentageInIcmsBaseCalc = new CalculationModeItem("Não")
             };
 
-            decimal tusdChargesDiscountPeak = parameters.Fares.TUSDChargesPeakDiscount;
-            decimal tusdChargesDiscoutOffPeak = parameters.Fares.TUSDChargesOffPeakDiscount;
+            decimal tusdChargesDiscountPeak = parameters.Fares.TUSDAprDiscount;
+            decimal tusdChargesDiscoutOffPeak = parameters.Fares.TUSDAprDiscount;
 
 
             CalculateItem(
@@ -721,7 +721,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 }
                 else
                 {
-                    result.EesWitFinancialSettement = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess, "ESS");
+                    result.EesWitFinancialSettement = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess ?? parameters.RetailPremises.Ess, "ESS");
                     var finalTot = financialSettementValue + result.EesWitFinancialSettement.Result;
                     result.EesWitFinancialSettement.AddStep(new StepBuilder()
                         .WithDescription("Liquidação Financeira")

@@ -277,8 +277,8 @@ namespace Brirelia.ServicesCalculator.DomainService.EnergyUsage
             }
             else if (tusdThreadDemandTest.OffPeakReasonTest.IsIncreaseGreaterThanFivePercent)
             {
-                // Uses PreviousPeak for off-peak too; a missing value counts as 0.
-                return CalculateIncreaseGreaterThanFivePercentOvertaking(usedDemand, contractedDemand, tusdThreadDemandTest.PreviousPeak ?? 0);
+                // A missing previous off-peak demand counts as 0.
+                return CalculateIncreaseGreaterThanFivePercentOvertaking(usedDemand, contractedDemand, tusdThreadDemandTest.PreviousOffPeak ?? 0);
             }
 
 

@@ -34,7 +34,7 @@ namespace Brirelia.ServicesCalculator.DomainService.GeneratorCosts
             // A capacity percentage, when present, takes precedence over the kW capacity.
             if (p.CapacityPercentage != null)
             {
-                var generatedVolumeMWh = p.PeakConsume * (p.CapacityPercentage.GetValueOrDefault());
+                var generatedVolumeMWh = p.PeakConsume * (p.CapacityPercentage.GetValueOrDefault() / 100);
 
                 result.GeneratedVolumeMWh = new CalculationResult(
                                             new StepBuilder().WithDescription("Calculando volume baseado no % de Utilziação de Hora Ponta")

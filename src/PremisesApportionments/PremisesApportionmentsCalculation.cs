@@ -20,14 +20,14 @@ namespace Brirelia.ServicesCalculator.DomainService.PremisesApportionments
 
             foreach (var phisiycalAssetsConsumption in parameters.PhisiycalAssetsConsumptions)
             {
-                // When total consumption is zero or less, every asset keeps a proportion of zero
-                // and receives nothing.
+                // When total consumption is zero or less, a single asset bears the whole charge;
+                // with several assets each keeps a proportion of zero and receives nothing.
                 decimal calculatedProportion = 0;
                 if (consumptionAmmounts > 0)
                 {
                     calculatedProportion = phisiycalAssetsConsumption.TotalConsumption / consumptionAmmounts;
                 }
-                else if (phisiycalAssetsQty == 0)
+                else if (phisiycalAssetsQty == 1)
                 {
                     calculatedProportion = 1;
                 }
