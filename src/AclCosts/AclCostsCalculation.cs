@@ -703,7 +703,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
             // 200 becomes -200 on the bill.
             financialSettementValue = financialSettementValue * -1;
 
-            if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises.DeductEssFromFinancialSettlement)
+            if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises?.DeductEssFromFinancialSettlement == true)
             {
                 SetDeductFinancialSettlement(parameters, result, financialSettementValue, financialSettementDesc, isDefined);
             }
@@ -721,7 +721,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 }
                 else
                 {
-                    result.EesWitFinancialSettement = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess ?? parameters.RetailPremises.Ess, "ESS");
+                    result.EesWitFinancialSettement = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess ?? parameters.RetailPremises?.Ess, "ESS");
                     var finalTot = financialSettementValue + result.EesWitFinancialSettement.Result;
                     result.EesWitFinancialSettement.AddStep(new StepBuilder()
                         .WithDescription("Liquidação Financeira")
@@ -746,15 +746,15 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 .Build());
 
             result.FinancialGuarantee = new CalculationResult(new StepBuilder().WithDescription("Garantia Física")
-                .WithResult(parameters.RealPremises.FinancialGuarantee ?? parameters.RetailPremises.FinancialGuarantee ?? 0)
+                .WithResult(parameters.RealPremises.FinancialGuarantee ?? parameters.RetailPremises?.FinancialGuarantee ?? 0)
                 .Build());
 
             result.AssociativeContribution = new CalculationResult(new StepBuilder().WithDescription("Contribuição Associativa")
-                .WithResult(parameters.RealPremises.AssociativeContributions ?? parameters.RetailPremises.AssociativeContributions ?? 0)
+                .WithResult(parameters.RealPremises.AssociativeContributions ?? parameters.RetailPremises?.AssociativeContributions ?? 0)
                 .Build());
 
             result.ChargeRepass = new CalculationResult(new StepBuilder().WithDescription("Repasse de encargos")
-                .WithResult(parameters.RealPremises.ChargeRepass ?? parameters.RetailPremises.ChargeRepass ?? 0)
+                .WithResult(parameters.RealPremises.ChargeRepass ?? parameters.RetailPremises?.ChargeRepass ?? 0)
                 .Build());
         }
 
@@ -764,7 +764,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
         /// </summary>
         private static void SetDeductFinancialSettlement(AclCostsCalculationParameters parameters, AclCostsCalculationResults result, decimal financialSettementValue, string financialSettementDesc, bool isDefined)
         {
-            result.Ess = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess ?? parameters.RetailPremises.Ess, "ESS");
+            result.Ess = CalculatePremisesFinalValue(parameters.PrevisionPremises.EssPrevision, parameters.RealPremises.Ess ?? parameters.RetailPremises?.Ess, "ESS");
             if (isDefined)
             {
                 var finalTot = financialSettementValue - result.Ess.Result;
@@ -1507,7 +1507,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 itens.Add(CreateCalculateResultFromResult(results.ExtraEntries));
                 descriptions.Add("EER");
                 itens.Add(CreateCalculateResultFromResult(results.Eer));
-                if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises.DeductEssFromFinancialSettlement)
+                if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises?.DeductEssFromFinancialSettlement == true)
                 {
                     descriptions.Add("ESS");
                     itens.Add(CreateCalculateResultFromResult(results.Ess));
@@ -1615,7 +1615,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
             itens.Add(CreateCalculateResultFromResult(results.ExtraEntries));
             descriptions.Add("EER");
             itens.Add(CreateCalculateResultFromResult(results.Eer));
-            if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises.DeductEssFromFinancialSettlement)
+            if (parameters.RealPremises.DeductEssFromFinancialSettlement || parameters.RetailPremises?.DeductEssFromFinancialSettlement == true)
             {
                 descriptions.Add("ESS");
                 itens.Add(CreateCalculateResultFromResult(results.Ess));

@@ -126,6 +126,18 @@ namespace Brirelia.ServicesCalculator.DomainService.Tests
         }
 
         [Fact]
+        public void Calculate_WithoutRetailPremises_BillsTheRealPremisesAlone()
+        {
+            var parameters = Parameters();
+            parameters.RetailPremises = null;
+
+            var result = new AclCostsCalculation().Calculate(parameters);
+
+            Assert.Equal(0m, result.EesWitFinancialSettement.Result);
+            Assert.Equal(110394.75m, result.Total.NetValue.Result);
+        }
+
+        [Fact]
         public void Calculate_GreenModality_BillsOneDemandOffPeakAtTheLargerValues()
         {
             var parameters = Parameters();
