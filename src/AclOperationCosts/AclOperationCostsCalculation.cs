@@ -1315,10 +1315,10 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
 
                     // Normal-context volume is taken out of consumption, so the ST tax is based
                     // only on the consumption not already taxed as regular. For example, peak 400
-                    // plus off-peak 600, minus 300 Normal, gives 700. This value can become zero
-                    // or negative. When it is not greater than zero, the average-price branches
-                    // fall back to the ST volume.
-                    var consumption = parameters.EnergyConsumed_Peak + parameters.EnergyConsumed_OffPeak - contexts.Normal.TotalVolume;
+                    // plus off-peak 600, minus 300 Normal, gives 700. A Normal volume above
+                    // consumption leaves zero, so no ST tax is added. When it is zero, the
+                    // average-price branches fall back to the ST volume.
+                    var consumption = Math.Max(0, parameters.EnergyConsumed_Peak + parameters.EnergyConsumed_OffPeak - contexts.Normal.TotalVolume);
 
                     // This captures the regular ICMS before the ST computation overwrites
                     // result.Energy.ICMS. CalculateIcmsValue adds it back as "ICMS Intraestadual",

@@ -82,5 +82,24 @@ namespace Brirelia.ServicesCalculator.DomainService.Tests
             Assert.Equal(3575m, result.Energy.ICMS.Result);
             Assert.Equal(0m, result.Losses.ICMS.Result);
         }
+
+        [Fact]
+        public void Calculate_TaxSubstitutionWithRegularVolumeAboveConsumption_AddsNoNegativeStIcms()
+        {
+            var parameters = Parameters();
+            parameters.EnableSameStateIcmsCalculation = true;
+            parameters.IcmsInformation.IsTributeSubstitution = true;
+            parameters.SameStateIcmsInformation = new SameStateIcmsInformation { Aliquot = 0.2m };
+            parameters.BuyedOperations[0].IsPhysicalAssetSameStateAsCounterparty = true;
+            parameters.EnergyConsumed_Peak = 30m;
+            parameters.EnergyConsumed_OffPeak = 20m;
+
+            var result = new AclOperationCostsCalculation().Calculate(parameters);
+
+            // The regular 60 × 200 / 0.8 × 0.2 = 3000 splits 0.8 / 0.2; the 60 taxed as regular
+            // cover the 50 consumed, so no ST tax is added.
+            Assert.Equal(2400m, result.Energy.ICMS.Result);
+            Assert.Equal(600m, result.Losses.ICMS.Result);
+        }
     }
 }
