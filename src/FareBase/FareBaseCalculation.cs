@@ -64,7 +64,7 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                 var newPeriod = new FareBaseCalculationParameters.Period
                 {
                     StartDate = lastPeriod.EndDate.AddDays(1),
-                    EndDate = new DateTime(farePrevision.Year, lastPeriod.EndDate.Month, lastPeriod.EndDate.Day).AddYears(1),
+                    EndDate = lastPeriod.EndDate.AddYears(farePrevision.Year - lastPeriod.EndDate.Year + 1),
                     TEPeak = lastPeriod.TEPeak * ( 1 + farePrevision.TeAdjustment ) ,
                     TEOffPeak = lastPeriod.TEOffPeak * ( 1 + farePrevision.TeAdjustment ) ,
                     TUSDChargesPeak = lastPeriod.TUSDChargesPeak * ( 1 + farePrevision.TusdEnergyAdjustment ) ,
@@ -81,6 +81,17 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                     DemandPenaltiesPeakUnit = lastPeriod.DemandPenaltiesPeakUnit ,
                     DemandPenaltiesOffPeakValue = lastPeriod.DemandPenaltiesOffPeakValue ,
                     DemandPenaltiesPeakValue = lastPeriod.DemandPenaltiesPeakValue ,
+                    TEPeakDiscount = lastPeriod.TEPeakDiscount ,
+                    TEOffPeakDiscount = lastPeriod.TEOffPeakDiscount ,
+                    TUSDChargesPeakDiscount = lastPeriod.TUSDChargesPeakDiscount ,
+                    TUSDChargesOffPeakDiscount = lastPeriod.TUSDChargesOffPeakDiscount ,
+                    TUSDThreadPeakDiscount = lastPeriod.TUSDThreadPeakDiscount ,
+                    TUSDThreadOffPeakDiscount = lastPeriod.TUSDThreadOffPeakDiscount ,
+                    TUSDAprDiscount = lastPeriod.TUSDAprDiscount ,
+                    SurplusReactiveEnergyTariffDiscount = lastPeriod.SurplusReactiveEnergyTariffDiscount ,
+                    SurplusDemandEnergyTariffDiscount = lastPeriod.SurplusDemandEnergyTariffDiscount ,
+                    CovidTariffDiscount = lastPeriod.CovidTariffDiscount ,
+                    WaterShortageTariffDiscount = lastPeriod.WaterShortageTariffDiscount ,
                     IsPrevision = true
                 };
                 parameters.periods.Add ( newPeriod );
@@ -129,7 +140,7 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
 
         public List<decimal> Calculate_PeriodProportion(FareBaseCalculationParameters parameters, FareBaseCalculationResult result)
         {
-            if (parameters.periods.Count <= 1)
+            if (parameters.periods == null || parameters.periods.Count <= 1)
             {
                 return null;
             }
@@ -547,7 +558,7 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                 else
                 {
                     resultOffPeak = ( parameters.periods?.FirstOrDefault()?.TUSDThreadOffPeak ?? 0 );
-                    resultOffPeak = AddPercentual ( resultOffPeak , parameters.periods?.FirstOrDefault()?.DemandPenaltiesOffPeakValue ?? 0 , calcParameters );
+                    resultOffPeak = AddPercentual ( resultOffPeak , parameters.periods?.FirstOrDefault()?.DemandPenaltiesOffPeakValue ?? 0 , calcOffPeak );
                 }
 
                 calcParameters.Result = resultPeak;
@@ -578,7 +589,7 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                     else                    
                     {
                         valueOffPeak = parameters.periods[i].TUSDThreadOffPeak;
-                        valueOffPeak = AddPercentual ( valueOffPeak , parameters.periods[i].DemandPenaltiesOffPeakValue , calcParameters );
+                        valueOffPeak = AddPercentual ( valueOffPeak , parameters.periods[i].DemandPenaltiesOffPeakValue , calcOffPeak );
                     }
 
                     CalculateProportion ( proportions , i , calcParameters , valuePeak , values );

@@ -65,7 +65,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Tests
                     new Period
                     {
                         StartDate = new DateTime(2023, 5, 1), EndDate = new DateTime(2024, 4, 30),
-                        TEPeak = 100m, TUSDThreadPeak = 20m
+                        TEPeak = 100m, TUSDThreadPeak = 20m, TEPeakDiscount = 0.2m
                     }
                 }
             };
@@ -74,6 +74,36 @@ namespace Brirelia.ServicesCalculator.DomainService.Tests
 
             Assert.Equal(110m, result.TEPeak.Result);
             Assert.Equal(30m, result.TUSDThreadPeak.Result);
+            // The forecast period keeps the discount of the period it follows.
+            Assert.Equal(0.2m, result.TEPeakDiscount.Result);
+        }
+
+        [Fact]
+        public void Calculate_LastPeriodEndingOnLeapDay_ForecastsIntoACommonYear()
+        {
+            var parameters = new FareBaseCalculationParameters
+            {
+                PeriodToCalc = new DateTime(2025, 3, 1),
+                periods = new List<Period>
+                {
+                    new Period { StartDate = new DateTime(2023, 3, 1), EndDate = new DateTime(2024, 2, 29), TEPeak = 100m }
+                }
+            };
+
+            var result = new FareBaseCalculation().Calculate(parameters);
+
+            Assert.Equal(100m, result.TEPeak.Result);
+        }
+
+        [Fact]
+        public void Calculate_WithoutPeriods_ReturnsZeroFares()
+        {
+            var parameters = new FareBaseCalculationParameters { PeriodToCalc = new DateTime(2024, 5, 1), periods = null };
+
+            var result = new FareBaseCalculation().Calculate(parameters);
+
+            Assert.Equal(0m, result.TEPeak.Result);
+            Assert.Equal(0m, result.TUSDThreadPeakPenalties.Result);
         }
     }
 }
