@@ -165,7 +165,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithDescription($"Calculando Proporção entre Ajustado ao Ativo vs Contratado na Operação {operation.Code}")
                         .WithFormula(@"p1/p2")
                         .AddParameter("p1", "Volume atribuido ao Ativo", operation.PhysicalAssetRatedVolume)
-                        .AddParameterWithCondition("p4", "Volume ajustado da Operação", operation.TotalAdjustedVolume, (o > 0))
+                        .AddParameter("p2", "Volume ajustado da Operação", operation.TotalAdjustedVolume)
                         .WithResult(proportion)
                     .Build());
 
@@ -174,7 +174,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithDescription($"Aplicando Proporção no Volume Contratado na Operação {operation.Code}")
                         .WithFormula(@"p1*p2")
                         .AddParameter("p1", "Proporção", proportion)
-                        .AddParameterWithCondition("p2", "Volume Contratado da Operação", operation.TotalContractedVolume, (o > 0))
+                        .AddParameter("p2", "Volume Contratado da Operação", operation.TotalContractedVolume)
                         .WithResult(ContractedVolume)
                     .Build());
             }
@@ -249,7 +249,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithDescription($"Calculando Proporção entre Ajustado ao Ativo vs Contratado na Operação {cession.Code}")
                         .WithFormula(@"p1/p2")
                         .AddParameter("p1", "Volume atribuido ao Ativo", cession.PhysicalAssetRatedVolume)
-                        .AddParameterWithCondition("p4", "Volume ajustado da Operação", cession.TotalAdjustedVolume, (o > 0))
+                        .AddParameter("p2", "Volume ajustado da Operação", cession.TotalAdjustedVolume)
                         .WithResult(proportion)
                     .Build());
 
@@ -258,7 +258,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithDescription($"Aplicando Proporção no Volume Contratado na Operação {cession.Code}")
                         .WithFormula(@"p1*p2")
                         .AddParameter("p1", "Proporção", proportion)
-                        .AddParameterWithCondition("p2", "Volume Contratado da Operação", cession.TotalContractedVolume, (o > 0))
+                        .AddParameter("p2", "Volume Contratado da Operação", cession.TotalContractedVolume)
                         .WithResult(ContractedVolume)
                     .Build());
             }
@@ -388,8 +388,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
 
             List<Parameter> parameterList = new List<Parameter>();
 
-            // pc_number is never incremented, so every volume uses the same parameter name in the
-            // formula and the list.
+            // Each volume takes its own parameter name in the formula and the list.
             int pc_number = 0;
 
             for (int o = 0; o < parameters.BuyedOperations.Count; o++)
@@ -401,6 +400,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
 
                 formula += "p"+pc_number.ToString() +1.ToString();
                 parameterList.Add(new Parameter("p" + pc_number.ToString() + 1.ToString(), $"Volume operação {operation.Code}", operation.PhysicalAssetRatedVolume));
+                pc_number++;
 
             }
 
@@ -416,6 +416,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
 
                 formula += "p" + pc_number.ToString() + 1.ToString();
                 parameterList.Add(new Parameter("p" + pc_number.ToString() + 1.ToString(), $"Volume cedido na operação {cession.Code}", cession.PhysicalAssetRatedVolume));
+                pc_number++;
             }
 
             result.Losses.Volume.AddStep(
@@ -564,7 +565,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                 result.AddStep(
                     new StepBuilder()
                         .WithDescription($"Adicionando custo base da operação {operation.Code}")
-                        .WithFormula(@"(p1*(p2*(1-p3))" + ((o > 0) ? "+p4" : ""))
+                        .WithFormula(@"(p1*(p2*(1-p3)))" + ((o > 0) ? "+p4" : ""))
                         .AddParameter("p1", "Volume atribuido ao Ativo", operation.PhysicalAssetRatedVolume)
                         .AddParameter("p2", "Preço do Contrato", operation.Price)
                         .AddParameter("p3", "% PisCofins", operation.PisCofinsAliquot)
@@ -584,11 +585,11 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                 result.AddStep(
                     new StepBuilder()
                         .WithDescription($"Removendo custo base da Cessão {cession.Code}")
-                        .WithFormula(@"p4-(p1*(p2*(1-p3))")
+                        .WithFormula(@"p4-(p1*(p2*(1-p3)))")
                         .AddParameter("p1", "Volume atribuido ao Ativo", cession.PhysicalAssetRatedVolume)
                         .AddParameter("p2", "Preço do Contrato", cession.Price)
                         .AddParameter("p3", "% PisCofins", cession.PisCofinsAliquot)
-                        .AddParameterWithCondition("p4", "Custo total Anterior", last, (o > 0))
+                        .AddParameter("p4", "Custo total Anterior", last)
                         .WithResultRounded(total, 2)
                     .Build());
             }
@@ -628,7 +629,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithFormula(@"p3-(p1*p2)")
                         .AddParameter("p1", "Volume atribuido ao Ativo", cession.PhysicalAssetRatedVolume)
                         .AddParameter("p2", "Preço do Contrato", cession.Price)
-                        .AddParameterWithCondition("p3", "Custo total Anterior", last, (o > 0))
+                        .AddParameter("p3", "Custo total Anterior", last)
                         .WithResult(total)
                     .Build());
             }
@@ -672,7 +673,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .AddParameter("p1", "Volume atribuido ao Ativo", cession.PhysicalAssetRatedVolume)
                         .AddParameter("p2", "Preço do Contrato", cession.Price)
                         .AddParameter("p3", "% PisCofins", cession.PisCofinsAliquot)
-                        .AddParameterWithCondition("p4", "Custo total Anterior", last, (o > 0))
+                        .AddParameter("p4", "Custo total Anterior", last)
                         .WithResult(total)
                     .Build());
             }
@@ -692,7 +693,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                 .WithDescription("Valor Do ICMS - DEVEC Total")
                 .WithFormula("p1+p2")
                 .AddParameter("p1", "Valor ICMS DEVEC Ponta (não preenchida)", result.DevecPeak.ICMS.Result)
-                .AddParameter("p1", "Valor ICMS DEVEC Fora Ponta (não preenchida)", result.DevecOffPeak.ICMS.Result)
+                .AddParameter("p2", "Valor ICMS DEVEC Fora Ponta (não preenchida)", result.DevecOffPeak.ICMS.Result)
                 .WithResult(result.DevecPeak.ICMS.Result + result.DevecOffPeak.ICMS.Result).Build());
 
             // Under DEVEC, losses carry no ICMS. The whole tax is placed on energy.
@@ -991,7 +992,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                         .WithDescription("Valor Do ICMS - DEVEC Total")
                         .WithFormula("p1+p2")
                         .AddParameter("p1", "Valor ICMS DEVEC Ponta (preenchida)", result.DevecPeak.ICMS.Result)
-                        .AddParameter("p1", "Valor ICMS DEVEC Fora Ponta (preenchida)", result.DevecOffPeak.ICMS.Result)
+                        .AddParameter("p2", "Valor ICMS DEVEC Fora Ponta (preenchida)", result.DevecOffPeak.ICMS.Result)
                         .WithResult(result.DevecPeak.ICMS.Result + result.DevecOffPeak.ICMS.Result).Build());
                 }
                 else
@@ -1086,7 +1087,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                     .WithFormula("p4+(p1*p2)")
                     .AddParameter("p1", "Volume atribuido ao Ativo", operation.PhysicalAssetRatedVolume)
                     .AddParameter("p2", "Preço do Contrato", operation.Price)
-                    .AddParameterWithCondition("p4", "Custo total Anterior", lastCost, (o > 0))
+                    .AddParameter("p4", "Custo total Anterior", lastCost)
                     .WithResult(totalCost)
                 .Build());
             }
@@ -1462,7 +1463,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                     .WithFormula("p4+(p1*p2)")
                     .AddParameter("p1", "Volume atribuido ao Ativo", volume)
                     .AddParameter("p2", "Preço do Contrato", price)
-                    .AddParameterWithCondition("p4", "Custo total Anterior", lastTotalValue, (i > 0))
+                    .AddParameter("p4", "Custo total Anterior", lastTotalValue)
                     .WithResult(context.TotalCost)
                 .Build());
 
@@ -1503,7 +1504,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                     .WithFormula("p4+(p1*p2)")
                     .AddParameter("p1", "Volume", financialSettlementBaseIcmsVolume)
                     .AddParameter("p2", "Preço do encargo", financialSettlementBaseIcmsValue)
-                    .AddParameterWithCondition("p4", "Custo total Anterior", lastCost, lastCost != 0)
+                    .AddParameter("p4", "Custo total Anterior", lastCost)
                     .WithResult(context.TotalCost)
                 .Build());
 

@@ -332,7 +332,7 @@ namespace Brirelia.ServicesCalculator.DomainService.ServiceRemunerationCosts
                                                 .WithDescription("Calculando % da Economia Inicial")
                                                 .WithFormula("p1/p2")
                                                 .AddParameter("p1", "Valor da Economia", currentEconomy)
-                                                .AddParameter("p2", "Custo total ACR", totalAcrCost)
+                                                .AddParameter("p2", "Custo do Ativo Físico no ACR", physicalAssetInformation.AcrTotalCost)
                                                 .WithResult(currentPercentageEconomy)
                                                 .Build());
 
