@@ -1418,7 +1418,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
             }
             else
             {
-                CalculateNormalOperationIcms(parameters, i, operation, ctx);
+                CalculateNormalOperationIcms(parameters, operation, ctx);
             }
 
             decimal newICMS = ctx.ICMS;
@@ -1442,7 +1442,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
             }
         }
 
-        private void CalculateNormalOperationIcms(AclOperationCostsCalculationParameters parameters, int i, Operation operation, IcmsCalculationContext context)
+        private void CalculateNormalOperationIcms(AclOperationCostsCalculationParameters parameters, Operation operation, IcmsCalculationContext context)
         {
             decimal volume = operation.PhysicalAssetRatedVolume;
             decimal price = operation.Price;
