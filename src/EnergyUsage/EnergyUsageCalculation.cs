@@ -102,11 +102,11 @@ namespace Brirelia.ServicesCalculator.DomainService.EnergyUsage
         private CalculationResult CalculateOvertakingDemandOffPeak(decimal contractedDemand, decimal usedDemand,
             decimal? tolerancePercentual, TusdThreadDemandTest tusdThreadDemandTest)
         {
-            var overtakingContractedDemandPeak =
+            var overtakingContractedDemandOffPeak =
                 CalculeOvertakingContractedDemandOffPeak(usedDemand, contractedDemand, tolerancePercentual, tusdThreadDemandTest);
 
             return CalculateOvertakingDemantTest(contractedDemand, usedDemand, tolerancePercentual,
-                overtakingContractedDemandPeak);
+                overtakingContractedDemandOffPeak);
         }
 
         /// <summary>
@@ -298,8 +298,7 @@ namespace Brirelia.ServicesCalculator.DomainService.EnergyUsage
         /// </summary>
         private static decimal CalculateThe35PercentToleranceOvertaking(decimal usedDemand, decimal contractedDemand)
         {
-            // The decimal(lo, mid, hi, sign, scale) constructor gives 0.35 exactly.
-            decimal tolerancePercentualAdditionalDemand = new decimal(35, 0, 0, false, 2);
+            decimal tolerancePercentualAdditionalDemand = 0.35m;
             decimal maxContractDemand = contractedDemand + (contractedDemand * tolerancePercentualAdditionalDemand);
             var overtaking = usedDemand - maxContractDemand;
 
@@ -329,14 +328,14 @@ namespace Brirelia.ServicesCalculator.DomainService.EnergyUsage
 
         private static decimal CalculateTolerancePercentualPreviousPeakOffPeak(decimal previousPeakOffPeak)
         {
-            decimal tolerancePercentualBase = new decimal(5, 0, 0, false, 2);
+            decimal tolerancePercentualBase = 0.05m;
             var tolerancePercentualPreviousPeakOffPeak = previousPeakOffPeak * tolerancePercentualBase;
             return tolerancePercentualPreviousPeakOffPeak;
         }
 
         private static decimal CalculeTolerancePercentualAdditionalDemand(decimal contractedDemand, decimal previousPeakOffPeak)
         {
-            decimal tolerancePercentualBase = new decimal(30, 0, 0, false, 2);
+            decimal tolerancePercentualBase = 0.30m;
 
             // No increase allowance when contract is at or below the previous demand.
             if (previousPeakOffPeak > contractedDemand)
