@@ -206,9 +206,9 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
             {
                 if ( i > 0 )
                     formula += " + ";
-                formula += ("p" + i.ToString() + 1.ToString());
+                formula += $"p{i}1";
                 result += values[i];
-                parameters.Add ( new Parameter ( "p" + i.ToString ( ) + 1.ToString ( ) , $"Valor proporcional periodo {i + 1}" ,
+                parameters.Add ( new Parameter ( $"p{i}1" , $"Valor proporcional periodo {i + 1}" ,
                     values[i] ) );
             }
 
@@ -286,8 +286,8 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                 resultPeak = SumValues ( calcPeak , peakValues );
                 resultOffPeak = SumValues ( calcOffPeak , offpeakValues );
 
-                var resultPeakWithoutFiscalDiscount = SumValues ( calcPeakDiscount , peakValuesDiscount );
-                var resultOffPeakWithoutFiscalDiscount = SumValues ( calcOffPeakDiscount , offpeakValuesDiscount );
+                SumValues ( calcPeakDiscount , peakValuesDiscount );
+                SumValues ( calcOffPeakDiscount , offpeakValuesDiscount );
             }
 
             if(parameters.FiscalBenefitTEPercentage != null && parameters.FiscalBenefitTEPercentage.Value > 0)
@@ -346,8 +346,8 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                 resultPeak = SumValues ( calcPeak , peakValues );
                 resultOffPeak = SumValues ( calcOffPeak , offpeakValues );
 
-                var resultPeakWithoutFiscalDiscount = SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
-                var resultOffPeakWithoutFiscalDiscount = SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
+                SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
+                SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
             }
 
             if ( parameters.FiscalBenefitTUSDThreadPercentage != null && 
@@ -407,8 +407,8 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                 resultPeak = SumValues ( calcPeak , peakValues );
                 resultOffPeak = SumValues ( calcOffPeak , offpeakValues );
 
-                var resultPeakWithoutFiscalDiscount = SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
-                var resultOffPeakWithoutFiscalDiscount = SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
+                SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
+                SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
             }
 
             if (parameters.FiscalBenefitTUSDChargesPercentage != null && 
@@ -462,11 +462,11 @@ namespace Brirelia.ServicesCalculator.DomainService.FareBase
                     CalculateProportion(proportions, i, calcOffPeakDiscount, parameters.periods[i].TUSDAprDiscount, offpeakValuesWithoutFiscalDiscount);
                 }
 
-                var resultPeak = SumValues(calcPeak, peakValues);
-                var resultOffPeak = SumValues(calcOffPeak, offpeakValues);
+                SumValues(calcPeak, peakValues);
+                SumValues(calcOffPeak, offpeakValues);
 
-                var resultPeakWithoutFiscalDiscount = SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
-                var resultOffPeakWithoutFiscalDiscount = SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
+                SumValues(calcPeakDiscount, peakValuesWithoutFiscalDiscount);
+                SumValues(calcOffPeakDiscount, offpeakValuesWithoutFiscalDiscount);
             }            
 
             result.TUSDAprPeak = calcPeak;
