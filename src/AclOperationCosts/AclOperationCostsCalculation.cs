@@ -398,8 +398,8 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
             
                 total += operation.PhysicalAssetRatedVolume;
 
-                formula += "p"+pc_number.ToString() +1.ToString();
-                parameterList.Add(new Parameter("p" + pc_number.ToString() + 1.ToString(), $"Volume operação {operation.Code}", operation.PhysicalAssetRatedVolume));
+                formula += $"p{pc_number}1";
+                parameterList.Add(new Parameter($"p{pc_number}1", $"Volume operação {operation.Code}", operation.PhysicalAssetRatedVolume));
                 pc_number++;
 
             }
@@ -414,8 +414,8 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
           
                 total -= cession.PhysicalAssetRatedVolume;
 
-                formula += "p" + pc_number.ToString() + 1.ToString();
-                parameterList.Add(new Parameter("p" + pc_number.ToString() + 1.ToString(), $"Volume cedido na operação {cession.Code}", cession.PhysicalAssetRatedVolume));
+                formula += $"p{pc_number}1";
+                parameterList.Add(new Parameter($"p{pc_number}1", $"Volume cedido na operação {cession.Code}", cession.PhysicalAssetRatedVolume));
                 pc_number++;
             }
 
@@ -450,21 +450,21 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
 
         public void CalculateTotalCost(AclOperationCostsCalculationParameters parameters, AclOperationCostsCalculationResults result)
         {
-            CalculationResult calculputationTotal;
+            CalculationResult calculationTotal;
             // The detach setting chooses between a base cost net of the PIS/COFINS aliquot and the
             // gross contract price. CalculatePisCofins uses the same flag, so the detached part
             // reappears there as tax.
             if (parameters.DetachPIsCofinsOnAclPrice.IsNo())
-                calculputationTotal = CalculateTotalCostNoDetachingPisCofins(parameters);
+                calculationTotal = CalculateTotalCostNoDetachingPisCofins(parameters);
             else
-                calculputationTotal = CalculateTotalCostDetachingPisCofins(parameters);
+                calculationTotal = CalculateTotalCostDetachingPisCofins(parameters);
 
 
             // The cost is split between energy and losses by volume share. Their sum is the net
             // traded volume.
             decimal Total = result.Energy.Volume.Result + result.Losses.Volume.Result;
-            DoProportion(result.Energy.Total, calculputationTotal, result.Energy.Volume.Result, Total);
-            DoProportion(result.Losses.Total, calculputationTotal, result.Losses.Volume.Result, Total);
+            DoProportion(result.Energy.Total, calculationTotal, result.Energy.Volume.Result, Total);
+            DoProportion(result.Losses.Total, calculationTotal, result.Losses.Volume.Result, Total);
         }
 
         public void CalculatePisCofins(AclOperationCostsCalculationParameters parameters, AclOperationCostsCalculationResults result)
@@ -1011,11 +1011,11 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
             // The peak share is rounded to 10 decimals and off-peak takes the remainder, so the
             // two always add back to value exactly. For example, 100 with peak 30 of total 90
             // gives 33.3333333333 and 66.6666666667. A total of zero throws on division.
-            var pp_p = peak / total;
-            var m_p = Math.Round(value * pp_p, 10);
-            var m_op = value - m_p;
+            var peakProportion = peak / total;
+            var peakValue = Math.Round(value * peakProportion, 10);
+            var offPeakValue = value - peakValue;
 
-            return new DevecIcmsPrices() { Peak = m_p, OffPeak = m_op };
+            return new DevecIcmsPrices() { Peak = peakValue, OffPeak = offPeakValue };
         }
 
         private CalculationResult CalculateFilledDevecWithFinancialSettlementBaseIcmsIncluded(CalculationResult result, AclOperationCostsCalculationParameters parameters, decimal ammount, decimal ammountConsumed, decimal accumulativeCost, decimal financialSettlementBaseIcmsValue)
@@ -1266,23 +1266,23 @@ namespace Brirelia.ServicesCalculator.DomainService.AclOperationCosts
                     SubtractIcmsForCession_UsingSoldingPrice(parameters, calculationResult, contexts.Normal);
                 }
 
-                // tt is the share of bought volume that fell into the Normal context. For example,
-                // Normal 300 and ST 700 give tt = 0.3. Energy and losses volumes are scaled by tt,
+                // normalShare is the share of bought volume that fell into the Normal context. For
+                // example, Normal 300 and ST 700 give 0.3. Energy and losses volumes are scaled by it,
                 // so only the Normal part of each is used to split the regular ICMS. If both
                 // context volumes are zero, this divides by zero. The totalCost guard above does
                 // not prevent that when costs are non-zero but volumes are zero.
-                var tt = contexts.Normal.TotalVolume / (contexts.Normal.TotalVolume + contexts.ST.TotalVolume);
+                var normalShare = contexts.Normal.TotalVolume / (contexts.Normal.TotalVolume + contexts.ST.TotalVolume);
 
-                var t0 = result.Energy.Volume.Result * tt;
-                var t1 = result.Losses.Volume.Result * tt;
-                var t0_t1 = t0 + t1;
+                var normalEnergyVolume = result.Energy.Volume.Result * normalShare;
+                var normalLossesVolume = result.Losses.Volume.Result * normalShare;
+                var normalVolume = normalEnergyVolume + normalLossesVolume;
 
                 // Here the Normal ICMS (after cession deductions) is split between energy and
-                // losses in proportion t0 : t1. Because t0 and t1 are both scaled by the same tt,
-                // the ratio equals Energy volume to Losses volume. For example, 800 : 200 splits
+                // losses by their Normal volumes. Because both are scaled by the same share, the
+                // ratio equals Energy volume to Losses volume. For example, 800 : 200 splits
                 // 1000.00 into 800.00 and 200.00.
-                DoProportion(contexts.Normal, result.Energy.ICMS, calculationResult, t0, t0_t1);
-                DoProportion(contexts.Normal, result.Losses.ICMS, calculationResult, t1, t0_t1);
+                DoProportion(contexts.Normal, result.Energy.ICMS, calculationResult, normalEnergyVolume, normalVolume);
+                DoProportion(contexts.Normal, result.Losses.ICMS, calculationResult, normalLossesVolume, normalVolume);
             }
 
 
