@@ -555,7 +555,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
                 return;
             }
 
-            TaxesAppliance taxesApplianceReactive = new TaxesAppliance
+            TaxesAppliance taxesApplianceChargesConnection = new TaxesAppliance
             {
                 TaxApplianceConfiguration = parameters.ACL_ModalCalculation.ChargeConnectionTaxConfiguration,
                 HasIcmsOverPisCofins = new IcmsOverPisCofins(parameters.ACL_ModalCalculation.HasIcmsOverPisCofins.Reference),
@@ -568,7 +568,7 @@ namespace Brirelia.ServicesCalculator.DomainService.AclCosts
 
             // A volume of 1 makes the pre-tax total equal the configured connection charge.
             // Example: 1 × 1500 = 1500.
-            CalculateItem(result.ChargesConnection, 1, parameters.ChargesConnection.Value, 0, parameters.Taxes, taxesApplianceReactive);
+            CalculateItem(result.ChargesConnection, 1, parameters.ChargesConnection.Value, 0, parameters.Taxes, taxesApplianceChargesConnection);
 
         }
 

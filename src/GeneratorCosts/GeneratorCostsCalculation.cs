@@ -12,21 +12,21 @@ namespace Brirelia.ServicesCalculator.DomainService.GeneratorCosts
     {
         public GeneratorCostsCalculationResults Calculate(GeneratorCostsCalculationParameters parameters)
         {
-            var getCosts = new GeneratorCostsCalculationResults();
+            var results = new GeneratorCostsCalculationResults();
 
             // When the generator is disabled, volume and cost are both recorded as zero and no
             // other step runs.
             if (parameters.UseGenerator == false)
             {
-                GenetorNotUsed(parameters, getCosts);
-                return getCosts;
+                GenetorNotUsed(parameters, results);
+                return results;
             }
             // CalculateCosts reads GeneratedVolumeMWh.Result, so the volume must be calculated
             // first.
-            CalculateVolume(parameters, getCosts);
-            CalculateCosts(parameters, getCosts);
+            CalculateVolume(parameters, results);
+            CalculateCosts(parameters, results);
 
-            return getCosts;
+            return results;
         }
 
         public void CalculateVolume(GeneratorCostsCalculationParameters p, GeneratorCostsCalculationResults result)
@@ -73,14 +73,14 @@ namespace Brirelia.ServicesCalculator.DomainService.GeneratorCosts
         public void CalculateCosts(GeneratorCostsCalculationParameters p, GeneratorCostsCalculationResults result)
         {
             // The cost uses the result of the last step in the volume trail.
-            var getCost = p.Cost * result.GeneratedVolumeMWh.Result;
+            var cost = p.Cost * result.GeneratedVolumeMWh.Result;
 
             result.GeneratorCosts = new CalculationResult(
                                      new StepBuilder().WithDescription("Calculando Custo")
                                                          .WithFormula("P1  * P2")
                                      .AddParameter("P1", "Custo por MWh", p.Cost)
                                      .AddParameter("P2", "Volume Gerado", result.GeneratedVolumeMWh.Result)
-                                     .WithResult(getCost)
+                                     .WithResult(cost)
                                      .Build());
         }
 

@@ -160,7 +160,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
 
         private static decimal CalculationBaseWithReductionOfIcmsWithoutPis(ItemCalculation item, decimal total, decimal percReductionCalculationBase, decimal icmsAliquot)
         {
-            var calculatedcmsBaseCalc = (total * (decimal.One - percReductionCalculationBase)) / (decimal.One - icmsAliquot);
+            var calculatedIcmsBaseCalc = (total * (decimal.One - percReductionCalculationBase)) / (decimal.One - icmsAliquot);
 
             item.ICMSBaseCalc = new CalculationResult(
                 new StepBuilder()
@@ -169,15 +169,15 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                 .AddParameter("p1", "Valor Base", total)
                 .AddParameter("p2", "% desconto", percReductionCalculationBase)
                 .AddParameter("p3", "% ICMS", icmsAliquot)
-                .WithResult(calculatedcmsBaseCalc)
+                .WithResult(calculatedIcmsBaseCalc)
                 .Build());
 
-            return calculatedcmsBaseCalc;
+            return calculatedIcmsBaseCalc;
         }
 
         private static decimal CalculationBaseWithReductionOfIcmsAndPisOverIcms(ItemCalculation item, decimal total, decimal percReductionCalculationBase, decimal icmsAliquot, decimal pisCofinsAliquot)
         {
-            var calculatedcmsBaseCalc = (total * (decimal.One - percReductionCalculationBase)) / ((decimal.One - icmsAliquot) * (decimal.One - pisCofinsAliquot));
+            var calculatedIcmsBaseCalc = (total * (decimal.One - percReductionCalculationBase)) / ((decimal.One - icmsAliquot) * (decimal.One - pisCofinsAliquot));
 
             item.ICMSBaseCalc = new CalculationResult(
                 new StepBuilder()
@@ -187,10 +187,10 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                 .AddParameter("p2", "% desconto", percReductionCalculationBase)
                 .AddParameter("p3", "% ICMS", icmsAliquot)
                 .AddParameter("p4", "% Pis/Cofins", pisCofinsAliquot)
-                .WithResult(calculatedcmsBaseCalc)
+                .WithResult(calculatedIcmsBaseCalc)
                 .Build());
 
-            return calculatedcmsBaseCalc;
+            return calculatedIcmsBaseCalc;
         }
 
         private static decimal IcmsCalculationBase(
@@ -204,7 +204,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
             // taxAliquot is the combined rate: ICMS alone, or ICMS plus PIS/COFINS when
             // hasPisOverIcms is set. The other aliquot parameters are used only in the recorded
             // formula.
-            var calculatedcmsBaseCalc = total / (decimal.One - taxAliquot);
+            var calculatedIcmsBaseCalc = total / (decimal.One - taxAliquot);
 
             item.ICMSBaseCalc = new CalculationResult(
                 new StepBuilder()
@@ -213,10 +213,10 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                 .AddParameter("p1", "Valor Base", total)
                 .AddParameter("p2", "% ICMS", icmsAliquot)
 				.AddParameterWithCondition("p3", "% Pis/Cofins", pisCofinsAliquot, hasPisOverIcms)
-                .WithResult(calculatedcmsBaseCalc)
+                .WithResult(calculatedIcmsBaseCalc)
                 .Build());
 
-            return calculatedcmsBaseCalc;
+            return calculatedIcmsBaseCalc;
         }
 
         /// <summary>
@@ -627,7 +627,7 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
             decimal taxAliquot,
             bool hasPisCofinsOverIcms)
         {
-            var calculatedIcms = fareValue * ammountForIcms / (decimal.One - taxAliquot);
+            var calculatedIcmsBaseCalc = fareValue * ammountForIcms / (decimal.One - taxAliquot);
 
             item.ICMSBaseCalc.AddStep(
                 new StepBuilder()
@@ -637,10 +637,10 @@ namespace Brirelia.ServicesCalculator.DomainService.Shared
                 .AddParameter("p2", "Tarifa", fareValue)
                 .AddParameter("p3", "% Icms", taxes.Icms)
                 .AddParameterWithCondition("p4", "% Pis/Cofins", taxes.PisCofinsDistribuitor, hasPisCofinsOverIcms)
-                .WithResult(calculatedIcms)
+                .WithResult(calculatedIcmsBaseCalc)
                 .Build());
 
-            return calculatedIcms;
+            return calculatedIcmsBaseCalc;
         }
 
         /// <summary>
