@@ -10,8 +10,8 @@ public static class AveragePriceCalculator
     /// </summary>
     public static AveragePriceCalculationResult CalculateAveragPrice(decimal originalPrice, decimal apportionmentVolume, decimal apportionmentConsumption)
     {
-        var volumeCalculated = originalPrice * apportionmentVolume;
-        var priceResult = volumeCalculated / apportionmentConsumption;
+        var totalCost = originalPrice * apportionmentVolume;
+        var priceResult = totalCost / apportionmentConsumption;
         // The returned volume is the consumption, not the apportioned volume.
         return new AveragePriceCalculationResult(priceResult, apportionmentConsumption);
     }
